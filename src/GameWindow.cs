@@ -43,9 +43,7 @@ namespace ZenvoVia
         private bool connecting;
         private bool disposed;
         private bool zoomPending;
-
-        [DllImport("user32.dll", EntryPoint = "IsChild")]
-        private static extern bool IsChild(IntPtr parent, IntPtr child);
+        private bool f11Down;
 
         internal GameWindow() : this(DisplayPreferences.ForOrigin(Program.ServiceUrl), true)
         {
@@ -366,7 +364,7 @@ namespace ZenvoVia
         public bool PreFilterMessage(ref Message message)
         {
             // Only keys aimed at this window or one of its child windows are handled.
-            if (disposed || !IsHandleCreated || (message.HWnd != Handle && !IsChild(Handle, message.HWnd)))
+            if (disposed || !IsHandleCreated || (message.HWnd != Handle && !Contains(FromChildHandle(message.HWnd))))
                 return false;
 
             // 0x100 and 0x101 are WM_KEYDOWN and WM_KEYUP. Both are consumed for a bare F11, so
@@ -376,10 +374,11 @@ namespace ZenvoVia
                 var key = message.WParam;
                 if (key.ToInt32() == (int)Keys.F11 && ModifierKeys == Keys.None)
                 {
-                    // Bit 30 of lParam is set on auto-repeat. Holding F11 therefore toggles only
-                    // once.
-                    if (message.Msg == 0x100 && (message.LParam.ToInt64() & (1 << 30)) == 0)
+                    // Auto-repeat sends key-downs without key-ups between them. Holding F11
+                    // therefore toggles only once.
+                    if (message.Msg == 0x100 && !f11Down)
                         SetFullscreen(!fullscreen);
+                    f11Down = message.Msg == 0x100;
                     return true;
                 }
             }
