@@ -406,6 +406,9 @@ namespace ZenvoVia
                 old.Dispose();
             }
             CreateBrowser();
+            // The old browser took the keyboard focus with it, so F5, F11 and the fullscreen
+            // toolbar need it back before the page can load.
+            browser.Focus();
             browser.Navigate(Program.ServiceUrl + path);
         }
 

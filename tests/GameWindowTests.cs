@@ -2,12 +2,14 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
 namespace ZenvoVia.Tests
 {
-    public class DisplayTests
+    public class GameWindowTests
     {
         [Fact]
         public void FullscreenAndQualityAreSavedAndRestored()
@@ -67,6 +69,31 @@ namespace ZenvoVia.Tests
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ToolbarReloadsTheGameAndSwitchesAccountInFreshBrowsersThatKeepTheFocus()
+        {
+            using (var server = new ReplyServer(Encoding.UTF8.GetBytes("{\"implementation\":\"go\",\"service\":\"ralrorex-phase-01\",\"login_mode\":\"localplay\"}")))
+            using (var window = Show(Path.Combine(Path.GetTempPath(), "display-" + Guid.NewGuid().ToString("N") + ".txt")))
+            {
+                LocalPlayTests.Use(server.Url, false);
+                ToolStrip toolbar = window.Controls.OfType<ToolStrip>().Single();
+                foreach (string button in new[] { "返回首页（F5）", "切换账号" })
+                {
+                    WebBrowser old = window.Controls.OfType<WebBrowser>().Single();
+                    toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == button).PerformClick();
+                    // Reloading checks the server's health first, on a pool thread.
+                    for (int i = 0; i < 200 && !old.IsDisposed; i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(10);
+                    }
+                    Assert.True(old.IsDisposed);
+                    Assert.True(window.Controls.OfType<WebBrowser>().Single().Focused);
+                }
+                Assert.Equal(Program.WindowTitle, window.Text);
             }
         }
 
