@@ -128,8 +128,9 @@ namespace ZenvoVia {
         try {
           target=Path.GetFullPath(target);
           // The old client must exit before its exe can be replaced. GetProcessById throws
-          // ArgumentException when that process is already gone, which counts as exited.
-          try { using(var old=Process.GetProcessById(processId)) { if(!old.WaitForExit(30000)) throw new InvalidOperationException("等待旧客户端退出超时。"); } } catch(ArgumentException) {}
+          // ArgumentException when that process is already gone, which counts as exited. HasExited
+          // is polled because Mono's WaitForExit returns at once for a process it did not start.
+          try { using(var old=Process.GetProcessById(processId)) { for(var clock=Stopwatch.StartNew();!old.HasExited;Thread.Sleep(100)) if(clock.ElapsedMilliseconds>30000) throw new InvalidOperationException("等待旧客户端退出超时。"); } } catch(ArgumentException) {}
           // This process runs from the downloaded temp file, so that file is the source. The
           // restarted client gets the temp path and the backup path so it can delete both once
           // this helper has exited.

@@ -78,7 +78,7 @@ namespace ZenvoVia.Tests
             using (var server = new ReplyServer(Encoding.UTF8.GetBytes("{\"implementation\":\"go\",\"service\":\"ralrorex-phase-01\",\"login_mode\":\"localplay\"}")))
             using (var window = Show(Path.Combine(Path.GetTempPath(), "display-" + Guid.NewGuid().ToString("N") + ".txt")))
             {
-                LocalPlayTests.Use(server.Url, false);
+                ServerTests.Use(server.Url, false);
                 ToolStrip toolbar = window.Controls.OfType<ToolStrip>().Single();
                 foreach (string button in new[] { "返回首页（F5）", "切换账号" })
                 {

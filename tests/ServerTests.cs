@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ZenvoVia.Tests
 {
-    public class LocalPlayTests
+    public class ServerTests
     {
         [Fact]
         public async Task EnsureServerStartsTheServerAndWaitsForItsHealth()
@@ -24,13 +24,20 @@ namespace ZenvoVia.Tests
         }
 
         [Fact]
-        public async Task AnotherServiceOrNoCloudServerIsReportedWithoutStartingOne()
+        public async Task OnlyTheGameServiceInTheExpectedLoginModeIsAcceptedAndADownCloudServerIsReported()
         {
-            using (var other = new ReplyServer(Encoding.UTF8.GetBytes("{\"implementation\":\"node\",\"service\":\"ralrorex-phase-01\",\"login_mode\":\"localplay\"}")))
+            const string health = "{\"implementation\":\"go\",\"service\":\"ralrorex-phase-01\",\"login_mode\":\"online\"}";
+            using (var online = new ReplyServer(Encoding.UTF8.GetBytes(health)))
+            using (var other = new ReplyServer(Encoding.UTF8.GetBytes(health.Replace("go", "node"))))
             {
-                Use(other.Url, false);
-                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Program.EnsureServer());
-                Assert.Contains("不是预期的神将世界服务", error.Message);
+                Use(online.Url, true);
+                await Program.EnsureServer();
+                foreach (var wrong in new[] { new { Url = online.Url, Remote = false }, new { Url = other.Url, Remote = true } })
+                {
+                    Use(wrong.Url, wrong.Remote);
+                    var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Program.EnsureServer());
+                    Assert.Contains("不是预期的神将世界服务", error.Message);
+                }
             }
             Use("https://localhost:" + ReplyServer.FreePort(), true);
             var down = await Assert.ThrowsAsync<InvalidOperationException>(() => Program.EnsureServer());
