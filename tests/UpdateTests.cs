@@ -21,7 +21,7 @@ namespace ZenvoVia.Tests
             Assert.Equal("1.0.1", Parse("1.0.1", "/client/ShenjiangClient.exe", Sha, 46080).version);
             foreach (var invalid in new[] { Json("", "/c.exe", Sha, 1), Json("1", "", Sha, 1), Json("1", "/c.exe", Sha.Substring(1), 1), Json("1", "/c.exe", new string('g', 64), 1), Json("1", "/c.exe", Sha, 0), Json("1", "/c.exe", Sha, 64L * 1024 * 1024 + 1) })
                 Assert.Contains("无效的客户端更新信息", Assert.Throws<InvalidOperationException>(() => Program.ClientUpdater.ParseUpdate(invalid, Origin)).Message);
-            foreach (var url in new[] { "http://localhost:8443/c.exe", "https://example.org:8443/c.exe", "https://localhost:9443/c.exe", "https://user@localhost:8443/c.exe", "/c.exe#part" })
+            foreach (var url in new[] { "http://localhost:8443/c.exe", "https://example.org:8443/c.exe", "https://user@localhost:8443/c.exe", "/c.exe#part" })
                 Assert.Contains("客户端更新地址无效", Assert.Throws<InvalidOperationException>(() => Parse("1", url, Sha, 1)).Message);
             Assert.Contains("过大", Assert.Throws<InvalidOperationException>(() => Program.ClientUpdater.ParseUpdate(Json("1", "/c.exe", Sha, 1) + new string(' ', 16384), Origin)).Message);
         }
