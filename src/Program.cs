@@ -93,8 +93,8 @@ namespace ZenvoVia {
       }
 
       static T WithProgress<T>(string message,Func<T> action) {
-        var result=default(T); Exception failure=null; var dialog=new Form { Text="神将世界 · 客户端更新", ClientSize=new System.Drawing.Size(360,100), FormBorderStyle=FormBorderStyle.FixedDialog, ControlBox=false, StartPosition=FormStartPosition.CenterScreen };
-        try {
+        var result=default(T); Exception failure=null;
+        using(var dialog=new Form { Text="神将世界 · 客户端更新", ClientSize=new System.Drawing.Size(360,100), FormBorderStyle=FormBorderStyle.FixedDialog, ControlBox=false, StartPosition=FormStartPosition.CenterScreen }) {
         dialog.Controls.Add(new Label { Text=message, AutoSize=true, Location=new System.Drawing.Point(20,20) });
         dialog.Controls.Add(new ProgressBar { Style=ProgressBarStyle.Marquee, Location=new System.Drawing.Point(20,55), Size=new System.Drawing.Size(320,20) });
         var finished=false;
@@ -103,7 +103,7 @@ namespace ZenvoVia {
         // UI thread to close it. FormClosing cancels every close attempt until finished is set.
         dialog.Shown+=async delegate { try { result=await Task.Run(action); } catch(Exception error) { failure=error; } finally { finished=true; dialog.Close(); } };
         dialog.ShowDialog();
-        } finally { if(dialog!=null) dialog.Dispose(); }
+        }
         // Any failure in the work is rethrown here with its message, so CheckAndInstall can show
         // it.
         if(failure!=null) throw new InvalidOperationException(failure.Message,failure);
@@ -163,7 +163,7 @@ namespace ZenvoVia {
         if(!temporary.StartsWith(temporaryDirectory,StringComparison.OrdinalIgnoreCase) || !Path.GetFileName(temporary).StartsWith("ShenjiangClient-",StringComparison.OrdinalIgnoreCase) || !backup.StartsWith(prefix,StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(backup.Substring(prefix.Length),"N",out token)) return;
         // The helper may still hold the temp file open while exiting, so deletion is retried 20
         // times at 100 ms, about 2 s in all. Access denied stops the retries at once.
-        for(int attempt=0;attempt<20;attempt++) { try { if(File.Exists(temporary)) File.Delete(temporary); break; } catch(IOException) { System.Threading.Thread.Sleep(100); } catch(UnauthorizedAccessException) { break; } }
+        for(int attempt=0;attempt<20;attempt++) { try { if(File.Exists(temporary)) File.Delete(temporary); break; } catch(IOException) { Thread.Sleep(100); } catch(UnauthorizedAccessException) { break; } }
         try { if(File.Exists(backup)) File.Delete(backup); } catch {}
       }
 
@@ -209,7 +209,7 @@ namespace ZenvoVia {
         // keyed by the exe file name, per user.
         using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
           key.SetValue(Path.GetFileName(Application.ExecutablePath),11001,RegistryValueKind.DWord);
-        Application.ThreadException+=delegate(object sender,System.Threading.ThreadExceptionEventArgs e){Log("ui-error",e.Exception.ToString());MessageBox.Show(e.Exception.Message,"本地客户端错误",MessageBoxButtons.OK,MessageBoxIcon.Error);};
+        Application.ThreadException+=delegate(object sender,ThreadExceptionEventArgs e){Log("ui-error",e.Exception.ToString());MessageBox.Show(e.Exception.Message,"本地客户端错误",MessageBoxButtons.OK,MessageBoxIcon.Error);};
         Log("start","IE11 / ActiveX; logical viewport 1000x560; window/fullscreen; service="+ServiceUrl);
         Application.Run(new GameWindow());
       } catch(Exception error) {
