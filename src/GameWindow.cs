@@ -67,7 +67,7 @@ namespace ZenvoVia
             AutoScaleMode = AutoScaleMode.None;
             // 1000x588 is the 1000x560 page plus the 28-pixel toolbar that sits above it in window
             // mode.
-            ClientSize = new Size(1000, 588);
+            ClientSize = new Size(GameViewport.Width, 588);
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
@@ -219,7 +219,7 @@ namespace ZenvoVia
             int frameWidth = Width - ClientSize.Width;
             int frameHeight = Height - ClientSize.Height;
             ClientSize = new Size(
-                Math.Min(1000, Math.Max(100, area.Width - frameWidth)),
+                Math.Min(GameViewport.Width, Math.Max(100, area.Width - frameWidth)),
                 Math.Min(588, Math.Max(100, area.Height - frameHeight)));
             // Keeps the window inside the working area. If the window is larger, Max runs last, so
             // the left and top edges win.
@@ -427,7 +427,7 @@ namespace ZenvoVia
                 // The window may be closed while EnsureServer is awaited.
                 if (!disposed)
                 {
-                    NavigateFresh("/www_ralrorex/start.html");
+                    NavigateFresh(Program.GamePath);
                     Text = Program.WindowTitle;
                 }
             }
@@ -479,7 +479,7 @@ namespace ZenvoVia
             {
                 browser.Document.InvokeScript("eval", new object[]
                 {
-                    "(function(){var nodes=[document.documentElement,document.body];for(var i=0;i<nodes.length;i++){var s=nodes[i].style;s.margin='0';s.padding='0';s.width='1000px';s.height='560px';s.overflow='hidden';}})();"
+                    Program.ViewportScript
                 });
                 if (e.Url.AbsolutePath == "/player.html")
                 {
@@ -518,7 +518,7 @@ namespace ZenvoVia
                 // gives min(1.92, 1.93) = 1.92.
                 browser.Document.InvokeScript("eval", new object[]
                 {
-                    "(function(){var nodes=[document.documentElement,document.body];for(var i=0;i<nodes.length;i++){var s=nodes[i].style;s.margin='0';s.padding='0';s.width='1000px';s.height='560px';s.overflow='hidden';}})();document.body.style.zoom=Math.min(window.innerWidth/1000,window.innerHeight/560);"
+                    Program.ViewportScript + "document.body.style.zoom=Math.min(window.innerWidth/1000,window.innerHeight/560);"
                 });
             }
             catch (Exception e)
