@@ -16,7 +16,7 @@ namespace ZenvoVia
         {
             // Zoom is a percentage, clamped to at least 10 and at most 100, or 1000 when
             // enlarging. For a 1500x900 area, min(150, 160) gives 150, or 100 without enlarge.
-            int zoom = Math.Min(area.Width * 100 / Width, area.Height * 100 / Height); zoom = Math.Max(10, Math.Min(enlarge ? Width : 100, zoom));
+            int zoom = Math.Min(area.Width * 100 / Width, area.Height * 100 / Height); zoom = Math.Max(10, Math.Min(enlarge ? 1000 : 100, zoom));
             // Width rounds down and height rounds up. At zoom 150 this gives 1500x840.
             int width = Width * zoom / 100, height = (int)Math.Ceiling(Height * zoom / 100.0);
             return new GameViewport(zoom, new Rectangle(area.X + (area.Width - width) / 2, area.Y + (area.Height - height) / 2, width, height));
