@@ -371,8 +371,7 @@ namespace ZenvoVia
             // the browser never sees either.
             if (message.Msg == 0x100 || message.Msg == 0x101)
             {
-                var key = message.WParam;
-                if (key.ToInt32() == (int)Keys.F11 && ModifierKeys == Keys.None)
+                if (message.WParam.ToInt32() == (int)Keys.F11 && ModifierKeys == Keys.None)
                 {
                     // Auto-repeat sends key-downs without key-ups between them. Holding F11
                     // therefore toggles only once.
